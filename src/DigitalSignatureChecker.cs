@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
 
@@ -89,7 +91,7 @@ public class DigitalSignatureChecker
                     }
                     else
                     {
-                        // No certificate could be extracted from the file.
+                        // No certificate could be extracted from the file, or its signature does not verify.
                         WriteColoredMessage("  [NOT SIGNED] This executable is NOT digitally signed.", ConsoleColor.Red);
                     }
                 }
@@ -128,7 +130,7 @@ public class DigitalSignatureChecker
     /// Uses a static method from X509Certificate for direct file signature extraction.
     /// </summary>
     /// <param name="filePath">The full path to the executable file.</param>
-    /// <returns>An X509Certificate2 object if a certificate is found, otherwise null.</returns>
+    /// <returns>An X509Certificate2 object if a certificate is found and the signature verifies, otherwise null.</returns>
     private static X509Certificate2 GetCertificateFromAuthenticodeSignature(string filePath)
     {
         try
@@ -137,12 +139,34 @@ public class DigitalSignatureChecker
             // from an embedded Authenticode signature in a PE file.
             X509Certificate2 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
 
+            // The certificate is only extracted above. Verify the signature and the signer's chain (trusted, valid now),
+            // then that the file still has the Authenticode digest that was signed.
+            byte[] file = File.ReadAllBytes(filePath);
+            int optionalHeader = BitConverter.ToInt32(file, 0x3C) + 24;
+            int certificateEntry = optionalHeader + (BitConverter.ToUInt16(file, optionalHeader) == 0x20B ? 144 : 128);
+            int certificateTable = BitConverter.ToInt32(file, certificateEntry);
+            SignedCms signature = new SignedCms();
+            signature.Decode(file.Skip(certificateTable + 8).Take(BitConverter.ToInt32(file, certificateTable) - 8).ToArray());
+            signature.CheckSignature(false);
+            using (HashAlgorithm hash = HashAlgorithm.Create(signature.SignerInfos[0].DigestAlgorithm.FriendlyName))
+            {
+                // The digest covers the file except its checksum, its certificate table entry and the table itself.
+                hash.TransformBlock(file, 0, optionalHeader + 64, null, 0);
+                hash.TransformBlock(file, optionalHeader + 68, certificateEntry - optionalHeader - 68, null, 0);
+                hash.TransformFinalBlock(file, certificateEntry + 8, certificateTable - certificateEntry - 8);
+                byte[] content = signature.ContentInfo.Content;
+                if (!content.Skip(content.Length - hash.Hash.Length).SequenceEqual(hash.Hash))
+                {
+                    return null;
+                }
+            }
+
             return cert;
         }
         // Catch specific exceptions related to certificate issues (e.g., invalid format)
         catch (CryptographicException)
         {
-            // This typically means the file carries no readable signature.
+            // This typically means the file carries no readable signature, or one that does not verify.
             return null;
         }
         catch (Exception)

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 public class DigitalSignatureCheckerTests : IDisposable
@@ -55,12 +56,32 @@ public class DigitalSignatureCheckerTests : IDisposable
         File.WriteAllText(Path.Combine(folder, "notes.txt"), "not scanned");
         Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=Checker-Test-Signer");
         Run("osslsigncode", "sign -certs cert.pem -key key.pem -in unsigned.exe -out signed.exe");
+        byte[] changed = File.ReadAllBytes(Path.Combine(folder, "signed.exe"));
+        changed[100] ^= 1; // a byte of the DOS stub, which the signed digest covers
+        File.WriteAllBytes(Path.Combine(folder, "tampered.exe"), changed);
+        Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout other.pem -out other-cert.pem -days 2 -subj /CN=Untrusted-Signer");
+        Run("osslsigncode", "sign -certs other-cert.pem -key other.pem -in unsigned.exe -out untrusted.exe");
 
-        string output = RunMain(folder + "\nexit\n");
+        X509Certificate2 signer = new X509Certificate2(Path.Combine(folder, "cert.pem"));
+        X509Store trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        trusted.Open(OpenFlags.ReadWrite);
+        trusted.Add(signer);
+        string output;
+        try
+        {
+            output = RunMain(folder + "\nexit\n");
+        }
+        finally
+        {
+            trusted.Remove(signer);
+            trusted.Close();
+        }
 
-        Assert.Contains($"Scanning 3 .exe files in '{folder}'", output);
+        Assert.Contains($"Scanning 5 .exe files in '{folder}'", output);
         string[] reports = output.Split(new[] { "--- Checking: " }, StringSplitOptions.None);
         Assert.Contains(reports, r => r.StartsWith("signed.exe") && r.Contains("[SIGNED]") && r.Contains("Subject: CN=Checker-Test-Signer"));
+        Assert.Contains(reports, r => r.StartsWith("tampered.exe") && r.Contains("[NOT SIGNED]"));
+        Assert.Contains(reports, r => r.StartsWith("untrusted.exe") && r.Contains("[NOT SIGNED]"));
         Assert.Contains(reports, r => r.StartsWith("unsigned.exe") && r.Contains("[NOT SIGNED]"));
         Assert.Contains(reports, r => r.StartsWith("junk.exe") && r.Contains("[NOT SIGNED]"));
         Assert.Contains("Scan complete.", output);
